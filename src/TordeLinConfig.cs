@@ -175,7 +175,7 @@ namespace TordeLin.Configuration
                     this.ProxyAddress = null;
                 }
 
-                this.UseSystemDefault = (bool?)proxyElement.Attribute("UseSystemDefault") ?? (!string.IsNullOrEmpty(this.ProxyAddress) && this.Enabled);
+                this.UseSystemDefault = (bool?)proxyElement.Attribute("UseSystemDefault") ?? (string.IsNullOrEmpty(this.ProxyAddress) && this.Enabled);
 
                 foreach (var bypass in proxyElement.Elements("Bypass"))
                 {
