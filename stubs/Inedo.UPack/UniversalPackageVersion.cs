@@ -8,26 +8,26 @@ namespace Inedo.UPack
 {
     public sealed class UniversalPackageVersion : IComparable<UniversalPackageVersion>
     {
-        private static readonly Regex SemanticVersion = new Regex(@"^(\d+)\.(\d+)\.(\d+)(?:-([0-9A-Za-z-]+(?:\.[0-9A-Za-z-]+)*))?(?:\+([0-9A-Za-z-]+(?:\.[0-9A-Za-z-]+)*))?$");
+        private static readonly Regex semanticVersion = new Regex(@"^(\d+)\.(\d+)\.(\d+)(?:-([0-9A-Za-z-]+(?:\.[0-9A-Za-z-]+)*))?(?:\+([0-9A-Za-z-]+(?:\.[0-9A-Za-z-]+)*))?$");
+        private readonly BigInteger major;
+        private readonly BigInteger minor;
+        private readonly BigInteger patch;
+        private readonly string build;
 
         private UniversalPackageVersion(BigInteger major, BigInteger minor, BigInteger patch, string prerelease, string build)
         {
-            this.Major = major;
-            this.Minor = minor;
-            this.Patch = patch;
+            this.major = major;
+            this.minor = minor;
+            this.patch = patch;
             this.Prerelease = prerelease;
-            this.Build = build;
+            this.build = build;
         }
 
-        public BigInteger Major { get; }
-        public BigInteger Minor { get; }
-        public BigInteger Patch { get; }
         public string Prerelease { get; }
-        public string Build { get; }
 
-        public static UniversalPackageVersion Parse(string s)
+        internal static UniversalPackageVersion Parse(string s)
         {
-            var match = SemanticVersion.Match(s ?? string.Empty);
+            var match = semanticVersion.Match(s ?? string.Empty);
             if (!match.Success)
                 throw new FormatException("Invalid semantic version: " + s);
 
@@ -41,11 +41,11 @@ namespace Inedo.UPack
             if (other == null)
                 return 1;
 
-            int result = this.Major.CompareTo(other.Major);
+            int result = this.major.CompareTo(other.major);
             if (result == 0)
-                result = this.Minor.CompareTo(other.Minor);
+                result = this.minor.CompareTo(other.minor);
             if (result == 0)
-                result = this.Patch.CompareTo(other.Patch);
+                result = this.patch.CompareTo(other.patch);
             if (result != 0 || this.Prerelease == other.Prerelease)
                 return result;
             if (this.Prerelease == null || other.Prerelease == null)
@@ -65,9 +65,9 @@ namespace Inedo.UPack
 
         public override string ToString()
         {
-            return $"{this.Major}.{this.Minor}.{this.Patch}"
+            return $"{this.major}.{this.minor}.{this.patch}"
                 + (this.Prerelease != null ? "-" + this.Prerelease : string.Empty)
-                + (this.Build != null ? "+" + this.Build : string.Empty);
+                + (this.build != null ? "+" + this.build : string.Empty);
         }
 
         private static int CompareIdentifiers(string identifier, string otherIdentifier)

@@ -18,7 +18,7 @@ namespace WindowsShortcutFactory
         private const int VolumeIdSize = 0x11;
         private const int DriveFixed = 3;
         private const int VolumeLabelOffset = 0x10;
-        private static readonly Guid LinkClsid = new Guid("00021401-0000-0000-C000-000000000046");
+        private static readonly Guid linkClsid = new Guid("00021401-0000-0000-C000-000000000046");
 
         public string Path { get; set; }
         public string Description { get; set; }
@@ -32,7 +32,7 @@ namespace WindowsShortcutFactory
             using (var writer = new BinaryWriter(File.Create(fileName)))
             {
                 writer.Write(HeaderSize);
-                writer.Write(LinkClsid.ToByteArray());
+                writer.Write(linkClsid.ToByteArray());
                 writer.Write(HasLinkInfo | HasName | IsUnicode);
                 writer.Write(FileAttributeNormal);
                 writer.Write(new byte[32]);

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace Inedo.UPack.Net
 {
-    public class DefaultApiTransport
+    public sealed class DefaultApiTransport
     {
         public string UserAgent { get; set; }
 

@@ -3,7 +3,7 @@ namespace Inedo.UPack.Net
 {
     public sealed class RemoteUniversalPackageVersion
     {
-        public RemoteUniversalPackageVersion(string group, string name, UniversalPackageVersion version)
+        internal RemoteUniversalPackageVersion(string group, string name, UniversalPackageVersion version)
         {
             this.Group = group;
             this.Name = name;

@@ -11,7 +11,7 @@ namespace Inedo.UPack.Net
             this.UseDefaultCredentials = useDefaultCredentials;
         }
 
-        public Uri Uri { get; }
-        public bool UseDefaultCredentials { get; }
+        internal Uri Uri { get; }
+        internal bool UseDefaultCredentials { get; }
     }
 }

@@ -11,7 +11,7 @@ namespace Inedo.UPack.Packaging
 {
     public sealed class PackageRegistry : IDisposable
     {
-        private static readonly JsonSerializerSettings JsonSettings = new JsonSerializerSettings
+        private static readonly JsonSerializerSettings jsonSettings = new JsonSerializerSettings
         {
             ContractResolver = new CamelCasePropertyNamesContractResolver(),
             NullValueHandling = NullValueHandling.Ignore,
@@ -54,15 +54,14 @@ namespace Inedo.UPack.Packaging
 
         public Task UnlockAsync()
         {
-            this.lockStream?.Dispose();
-            this.lockStream = null;
+            this.Dispose();
             return Task.CompletedTask;
         }
 
         public Task<IReadOnlyList<RegisteredPackage>> GetInstalledPackagesAsync()
         {
             IReadOnlyList<RegisteredPackage> packages = File.Exists(this.InstalledPackagesPath)
-                ? JsonConvert.DeserializeObject<List<RegisteredPackage>>(File.ReadAllText(this.InstalledPackagesPath), JsonSettings)
+                ? JsonConvert.DeserializeObject<List<RegisteredPackage>>(File.ReadAllText(this.InstalledPackagesPath), jsonSettings)
                 : new List<RegisteredPackage>();
             return Task.FromResult(packages);
         }
@@ -79,7 +78,8 @@ namespace Inedo.UPack.Packaging
 
         public void Dispose()
         {
-            this.UnlockAsync();
+            this.lockStream?.Dispose();
+            this.lockStream = null;
         }
 
         private async Task UpdateAsync(RegisteredPackage package, bool register)
@@ -90,7 +90,7 @@ namespace Inedo.UPack.Packaging
             if (register)
                 packages.Add(package);
 
-            File.WriteAllText(this.InstalledPackagesPath, JsonConvert.SerializeObject(packages, JsonSettings));
+            File.WriteAllText(this.InstalledPackagesPath, JsonConvert.SerializeObject(packages, jsonSettings));
         }
     }
 }
