@@ -86,10 +86,10 @@ namespace TordeLin.Configuration
 
         private void Save(string fileName)
         {
-            static object element(string name, object value) => value != null ? (object)new XElement((XName)name, value) : Enumerable.Empty<object>();
+            static object element(string name, object value) => value != null ? (object)new XElement(name, value) : Enumerable.Empty<object>();
 
             var doc = new XDocument(
-                new XElement((XName)"DesktopHubConfig",
+                new XElement("DesktopHubConfig",
                     element("PackageSource", this.PackageSource),
                     element("RompExtensionsPath", this.RompExtensionsPath),
                     element("IntegrationUrl", this.IntegrationUrl),
@@ -127,7 +127,7 @@ namespace TordeLin.Configuration
                 if (root.Name.LocalName == "DesktopHubConfig")
                 {
                     var proxyNode = root.Element("Proxy");
-                    var config = new TordeLinConfig(fileName, proxyNode != null ? new ProxyConfig(proxyNode) : new ProxyConfig())
+                    return new TordeLinConfig(fileName, proxyNode != null ? new ProxyConfig(proxyNode) : new ProxyConfig())
                     {
                         PackageSource = (string)root.Element("PackageSource") ?? defaultConfig.PackageSource,
                         RompExtensionsPath = (string)root.Element("RompExtensionsPath") ?? defaultConfig.RompExtensionsPath,
@@ -136,7 +136,6 @@ namespace TordeLin.Configuration
                         ShowCIBuilds = (bool?)root.Element("ShowCIBuilds") == true,
                         Culture = (string)root.Element("Culture")
                     };
-                    return config;
                 }
             }
 
