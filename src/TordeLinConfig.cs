@@ -208,11 +208,11 @@ namespace TordeLin.Configuration
                 }
 
                 return new XElement("Proxy",
-                    q("Enabled", this.Enabled, true),
-                    q("UseSystemDefault", this.UseSystemDefault, true),
-                    q("UseDefaultCredentials", this.UseDefaultCredentials, false),
-                    q("BypassLocal", this.BypassLocal, true),
-                    q("ProxyAddress", this.ProxyAddress, null),
+                    AttributeUnlessDefault("Enabled", this.Enabled, true),
+                    AttributeUnlessDefault("UseSystemDefault", this.UseSystemDefault, true),
+                    AttributeUnlessDefault("UseDefaultCredentials", this.UseDefaultCredentials, false),
+                    AttributeUnlessDefault("BypassLocal", this.BypassLocal, true),
+                    AttributeUnlessDefault("ProxyAddress", this.ProxyAddress, null),
                     bypassElements()
                 );
             }
@@ -239,7 +239,7 @@ namespace TordeLin.Configuration
                 }
             }
 
-            internal static object q<T>(string name, T value, T defaultValue = default)
+            internal static object AttributeUnlessDefault<T>(string name, T value, T defaultValue = default)
             {
                 return !EqualityComparer<T>.Default.Equals(value, defaultValue) ? new XAttribute(name, value) : (object)Enumerable.Empty<object>();
             }
