@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using System.Net;
 using System.Xml.Linq;
 using Inedo.UPack.Net;
 
