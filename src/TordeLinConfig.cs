@@ -85,7 +85,7 @@ namespace TordeLin.Configuration
 
         private void Save(string fileName)
         {
-            static object element(string name, object value) => value != null ? (object)new XElement(name, value) : Enumerable.Empty<object>();
+            static object element(string name, object value) => value != null ? new XElement(name, value) : Enumerable.Empty<object>();
 
             var doc = new XDocument(
                 new XElement("DesktopHubConfig",
@@ -94,7 +94,7 @@ namespace TordeLin.Configuration
                     element("IntegrationUrl", this.IntegrationUrl),
                     element("PortableMode", this.PortableMode),
                     element("Culture", this.Culture),
-                    this.Proxy.IsDefault ? Enumerable.Empty<object>() : (object)this.Proxy.ToXElement()
+                    this.Proxy.IsDefault ? Enumerable.Empty<object>() : this.Proxy.ToXElement()
                 )
             );
 
@@ -240,7 +240,7 @@ namespace TordeLin.Configuration
 
             internal static object AttributeUnlessDefault<T>(string name, T value, T defaultValue = default)
             {
-                return !EqualityComparer<T>.Default.Equals(value, defaultValue) ? new XAttribute(name, value) : (object)Enumerable.Empty<object>();
+                return !EqualityComparer<T>.Default.Equals(value, defaultValue) ? new XAttribute(name, value) : Enumerable.Empty<object>();
             }
         }
     }
